@@ -52,9 +52,9 @@ namespace plugins
         }
 
         /// <summary>
-        /// Builds one tpRPS per ListaRps entry, in the same order. ListaRps and ComplementoRps must
-        /// each hold at least one element, because index 0 is read without a check. A parse failure
-        /// in any RPS aborts the whole batch.
+        /// Builds one tpRPS per ListaRps entry, in the same order. ListaRps must hold at least one
+        /// element and ComplementoRps one entry per RPS, because both are indexed without a check. A
+        /// parse failure in any RPS aborts the whole batch.
         /// </summary>
         public PedidoEnvioLoteRPS_v02.PedidoEnvioLoteRPS ConverteEnviarLoteRpsEnvio(BeltaroEnviarLoteRpsEnvio orig, X509Certificate2 certificado)
         {
@@ -142,9 +142,9 @@ namespace plugins
                     rps.InscricaoMunicipalTomador = Convert.ToInt64(tomadorServicoOrig.IdentificacaoTomador.InscricaoMunicipal.Trim());
                 }
 
-                // The state registration always comes from ComplementoRps[0]. TryParse drops a
+                // The state registration comes from ComplementoRps[i]. TryParse drops a
                 // non-numeric value silently instead of failing the batch.
-                String inscricaoMunicipalPreenchida = orig.ComplementoRps[0].InscricaoEstadualTomador;
+                String inscricaoMunicipalPreenchida = orig.ComplementoRps[i].InscricaoEstadualTomador;
                 if (!String.IsNullOrEmpty(inscricaoMunicipalPreenchida) && Int64.TryParse(inscricaoMunicipalPreenchida.Trim(), out iInscrEstadualTomador))
                 {
                     rps.InscricaoEstadualTomadorSpecified = true;
@@ -277,7 +277,8 @@ namespace plugins
                         if (declaracaoOrig.IBSCBS.valores.gReeRepRes != null)
                         {
                             var reps = declaracaoOrig.IBSCBS.valores.gReeRepRes.documentos;
-                            rps.IBSCBS.valores.gReeRepRes = new PedidoEnvioLoteRPS_v02.tpDocumento[] { new PedidoEnvioLoteRPS_v02.tpDocumento() };
+                            rps.IBSCBS.valores.gReeRepRes = new PedidoEnvioLoteRPS_v02.tpDocumento[reps.Length];
+                            int d = 0;
                             foreach (var r in reps)
                             {
                                 var tpDoc = new PedidoEnvioLoteRPS_v02.tpDocumento();
@@ -331,7 +332,7 @@ namespace plugins
                                 tpDoc.vlrReeRepRes = r.vlrReeRepRes;
                                 tpDoc.xTpReeRepRes = r.xTpReeRepRes;
 
-                                rps.IBSCBS.valores.gReeRepRes[0] = tpDoc;
+                                rps.IBSCBS.valores.gReeRepRes[d++] = tpDoc;
                             }
                         }
                     }
@@ -340,7 +341,7 @@ namespace plugins
                 try
                 {
                     var dPS = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Prestador;
-                    var tomadorOrig = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador;
+                    var tomadorOrig = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Tomador;
                     string inscricaoMunicipal = dPS.InscricaoMunicipal;
                     string cpfCnpjTomador = tomadorOrig.IdentificacaoTomador.CpfCnpj.Item;
                     // The value 3 means no CPF/CNPJ, 2 means CPF and 1 means CNPJ. The default is
@@ -566,7 +567,8 @@ namespace plugins
                     if (declaracaoOrig.IBSCBS.valores.gReeRepRes != null)
                     {
                         var reps = declaracaoOrig.IBSCBS.valores.gReeRepRes.documentos;
-                        rps.IBSCBS.valores.gReeRepRes = new PedidoEnvioRPS_v02.tpDocumento[] { new PedidoEnvioRPS_v02.tpDocumento() };
+                        rps.IBSCBS.valores.gReeRepRes = new PedidoEnvioRPS_v02.tpDocumento[reps.Length];
+                        int d = 0;
                         foreach (var r in reps)
                         {
                             var tpDoc = new PedidoEnvioRPS_v02.tpDocumento();
@@ -616,7 +618,7 @@ namespace plugins
                             tpDoc.vlrReeRepRes = r.vlrReeRepRes;
                             tpDoc.xTpReeRepRes = r.xTpReeRepRes;
 
-                            rps.IBSCBS.valores.gReeRepRes[0] = tpDoc;
+                            rps.IBSCBS.valores.gReeRepRes[d++] = tpDoc;
                         }
                     }
                 }

@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using System.Xml.Linq;
+
+namespace tests
+{
+    // Roda uma operação como o exemplo a roda: entrada de exemplo/entrada (alterada, quando o teste
+    // pede) lida com XmlSerializer, chamada ao plug-in e o pedido escrito em XML.
+    static class Exemplo
+    {
+        public static string Executa(string operacao, Func<string, string> altera = null)
+        {
+            string entrada = Path.Combine(AppContext.BaseDirectory, "entrada", operacao + ".xml");
+            if (altera != null)
+            {
+                string alterada = Path.GetTempFileName();
+                File.WriteAllText(alterada, altera(File.ReadAllText(entrada)));
+                entrada = alterada;
+            }
+            return exemplo.Programa.Executa(operacao, entrada, Certificado.Teste);
+        }
+
+        public static XDocument Pedido(string operacao, Func<string, string> altera = null)
+        {
+            return XDocument.Parse(Executa(operacao, altera));
+        }
+    }
+}
