@@ -11,13 +11,18 @@ namespace tests
         public static string Executa(string operacao, Func<string, string> altera = null)
         {
             string entrada = Path.Combine(AppContext.BaseDirectory, "entrada", operacao + ".xml");
-            if (altera != null)
+            if (altera == null)
+                return exemplo.Programa.Executa(operacao, entrada, Certificado.Teste);
+            string alterada = Path.GetTempFileName();
+            try
             {
-                string alterada = Path.GetTempFileName();
                 File.WriteAllText(alterada, altera(File.ReadAllText(entrada)));
-                entrada = alterada;
+                return exemplo.Programa.Executa(operacao, alterada, Certificado.Teste);
             }
-            return exemplo.Programa.Executa(operacao, entrada, Certificado.Teste);
+            finally
+            {
+                File.Delete(alterada);
+            }
         }
 
         public static XDocument Pedido(string operacao, Func<string, string> altera = null)
