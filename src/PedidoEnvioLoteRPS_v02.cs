@@ -55,6 +55,7 @@ namespace PedidoEnvioLoteRPS_v02
         public DateTime DataEmissao;
         public tpStatusNFe StatusRPS;
         public string TributacaoRPS;
+        public decimal ValorDeducoes;
         public decimal ValorPIS;
         public decimal ValorCOFINS;
         public decimal ValorINSS;

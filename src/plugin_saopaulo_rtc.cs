@@ -97,9 +97,10 @@ namespace plugins
                 rps.StatusRPS = PedidoEnvioLoteRPS_v02.tpStatusNFe.N;
                 rps.TributacaoRPS = "T";
                 bool isreterpiscofens = false;
-                isreterpiscofens = DeveReterPisCofins(RetornaPrestacaoServico(orig));
+                isreterpiscofens = DeveReterPisCofins(declaracaoOrig);
 
                 tcValoresDeclaracaoServico valoresServicao = ps.InfDeclaracaoPrestacaoServico.Servico.Valores;
+                rps.ValorDeducoes = valoresServicao.ValorDeducoes;
                 // When PIS/COFINS is retained, the three amounts are sent together in the CSLL
                 // field and PIS and COFINS go as zero. For example, PIS 6.50, COFINS 30.00 and
                 // CSLL 10.00 are sent as CSLL 46.50.
@@ -378,6 +379,7 @@ namespace plugins
                 catch (Exception ex)
                 {
                     Log.WriteLine("Erro ao gerar chave de assinatura: " + ex.Message);
+                    throw;
                 }
                 retorno.RPS[i] = rps;
             }
@@ -443,7 +445,7 @@ namespace plugins
             // ItemListaServico. Both must parse as Int32.
             rps.CodigoServico = Int32.Parse(declaracaoOrig.Servico.CodigoAtividade);
             rps.AliquotaServicos = valoresServicao.Aliquota / 100;
-            rps.ISSRetido = false;
+            rps.ISSRetido = declaracaoOrig.Servico.IssRetido == 1;
             rps.CPFCNPJTomador = new PedidoEnvioRPS_v02.tpCPFCNPJNIF()
             {
                 ItemElementName = (PedidoEnvioRPS_v02.ItemChoiceType1)(cpfCNPJTomadorOriginalType == ItemChoiceType.CPF ? 0 : 1),
@@ -648,7 +650,7 @@ namespace plugins
                     rps.TributacaoRPS[0].ToString(),
                     declaracaoOrig.Servico.Valores.ValorServicos,
                     declaracaoOrig.Servico.Valores.ValorDeducoes,
-                    declaracaoOrig.Servico.ItemListaServico.ToString(),
+                    rps.CodigoServico.ToString(),
                     issRetido,
                     isCpfCnpjTom,
                     cpfCnpjTomador
@@ -658,6 +660,7 @@ namespace plugins
             catch (Exception ex)
             {
                 Log.WriteLine("Erro ao gerar chave de assinatura: " + ex.Message);
+                throw;
             }
 
             retorno.RPS = rps;
@@ -683,8 +686,8 @@ namespace plugins
         }
 
         /// <summary>
-        /// Looks up an invoice by its RPS key. The remitter is always labelled CNPJ, whatever the
-        /// document actually is.
+        /// Looks up an invoice by its RPS key. The remitter type follows the prestador's CPF/CNPJ
+        /// choice.
         /// </summary>
         public PedidoConsultaNFe_v02.PedidoConsultaNFe ConverteConsultarNfseRpsEnvio(BeltaroConsultarNfseRpsEnvio orig)
         {
@@ -698,7 +701,7 @@ namespace plugins
                     CPFCNPJRemetente = new PedidoConsultaNFe_v02.tpCPFCNPJ()
                     {
                         Item = cpfCnpjPrestador,
-                        ItemElementName = PedidoConsultaNFe_v02.ItemChoiceType.CNPJ
+                        ItemElementName = (PedidoConsultaNFe_v02.ItemChoiceType)(orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? 0 : 1)
                     },
                     Versao = 2
                 },
@@ -745,7 +748,7 @@ namespace plugins
                     CPFCNPJRemetente = new PedidoConsultaNFe_v02.tpCPFCNPJ()
                     {
                         Item = cpfCnpjPrestador,
-                        ItemElementName = PedidoConsultaNFe_v02.ItemChoiceType.CNPJ
+                        ItemElementName = (PedidoConsultaNFe_v02.ItemChoiceType)(orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? 0 : 1)
                     },
                     Versao = 2
                 },
@@ -839,8 +842,8 @@ namespace plugins
         }
 
         /// <summary>
-        /// Checks only the first RPS. A null or empty tpRetPisCofins sets resposta to the E99 error
-        /// XML and returns false.
+        /// Checks every RPS of the lote. A null or empty tpRetPisCofins sets resposta to the E99
+        /// error XML and returns false.
         /// </summary>
         public static bool ValidaCampotpRetPisCofins(BeltaroEnviarLoteRpsEnvio envio, ref String resposta)
         {
@@ -848,7 +851,7 @@ namespace plugins
             tcInfRps inf = enviarLote.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
             tcInfDeclaracaoPrestacaoServico declaracaoPrestacao = enviarLote.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             // Validação do campo tpRetPisCofins
-            if (String.IsNullOrEmpty(declaracaoPrestacao.Servico.tpRetPisCofins))
+            if (Array.Exists(enviarLote.LoteRps.ListaRps, rps => String.IsNullOrEmpty(rps.InfDeclaracaoPrestacaoServico.Servico.tpRetPisCofins)))
             {
                 resposta = RetornoErrotpRetPisCofins();
                 return false;

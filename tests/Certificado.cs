@@ -12,6 +12,9 @@ namespace tests
         public static readonly X509Certificate2 Teste = new CertificateRequest("CN=teste", RSA.Create(2048),
             HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
 
+        // O mesmo certificado sem a chave privada: não assina.
+        public static readonly X509Certificate2 SemChave = X509CertificateLoader.LoadCertificate(Teste.RawData);
+
         public static bool Verifica(string texto, byte[] assinatura)
         {
             return Teste.GetRSAPublicKey().VerifyData(Encoding.ASCII.GetBytes(texto), assinatura, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);

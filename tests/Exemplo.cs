@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 
 namespace tests
@@ -8,16 +9,17 @@ namespace tests
     // pede) lida com XmlSerializer, chamada ao plug-in e o pedido escrito em XML.
     static class Exemplo
     {
-        public static string Executa(string operacao, Func<string, string> altera = null)
+        public static string Executa(string operacao, Func<string, string> altera = null, X509Certificate2 certificado = null)
         {
+            certificado = certificado ?? Certificado.Teste;
             string entrada = Path.Combine(AppContext.BaseDirectory, "entrada", operacao + ".xml");
             if (altera == null)
-                return exemplo.Programa.Executa(operacao, entrada, Certificado.Teste);
+                return exemplo.Programa.Executa(operacao, entrada, certificado);
             string alterada = Path.GetTempFileName();
             try
             {
                 File.WriteAllText(alterada, altera(File.ReadAllText(entrada)));
-                return exemplo.Programa.Executa(operacao, alterada, Certificado.Teste);
+                return exemplo.Programa.Executa(operacao, alterada, certificado);
             }
             finally
             {

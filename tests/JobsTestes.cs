@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
@@ -37,6 +38,10 @@ namespace tests
             Assert.True(Certificado.Verifica("12345678A    00000000010220261202TNS00000000002500000000000000000007498200012345678909",
                 Convert.FromBase64String((string)rps[1].Element("Assinatura"))));
             Assert.Equal(new[] { "120.00", "80.00" }, rps[0].Descendants("vlrReeRepRes").Select(v => (string)v));
+            // As deduções assinadas vão também no pedido.
+            Assert.Equal("50.00", (string)rps[0].Element("ValorDeducoes"));
+            // Sem assinatura, não sai pedido.
+            Assert.ThrowsAny<Exception>(() => Exemplo.Executa("enviarlote", null, Certificado.SemChave));
         }
 
         [Fact]
@@ -49,6 +54,12 @@ namespace tests
                 Convert.FromBase64String((string)rps.Element("Assinatura"))));
             Assert.Equal(new[] { "dFeNacional", "docOutro" },
                 rps.Descendants("documentos").Select(d => d.Elements().First().Name.LocalName));
+            // ISS retido vai como retido, e a assinatura cobre o CodigoServico enviado.
+            XElement retido = Exemplo.Pedido("enviarrps", e => e.Replace("<IssRetido>2<", "<IssRetido>1<").Replace("<ItemListaServico>07498<", "<ItemListaServico>1401<")).Root.Element("RPS");
+            Assert.Equal("true", (string)retido.Element("ISSRetido"));
+            Assert.True(Certificado.Verifica("12345678A    00000000010120261201TNS00000000010000000000000000500007498144555666000199",
+                Convert.FromBase64String((string)retido.Element("Assinatura"))));
+            Assert.ThrowsAny<Exception>(() => Exemplo.Executa("enviarrps", null, Certificado.SemChave));
         }
 
         [Fact]
@@ -88,6 +99,9 @@ namespace tests
         public void TpRetPisCofinsVazioDevolveErroE99()
         {
             string resposta = Exemplo.Executa("enviarlote", e => e.Replace("<tpRetPisCofins>1</tpRetPisCofins>", "<tpRetPisCofins></tpRetPisCofins>"));
+            Assert.Equal(plugins.plugin_saopaulo_rtc.RetornoErrotpRetPisCofins(), resposta);
+            // Basta faltar no segundo RPS.
+            resposta = Exemplo.Executa("enviarlote", e => new Regex("<tpRetPisCofins>1<").Replace(e, "<tpRetPisCofins><", 1, e.LastIndexOf("<tpRetPisCofins>")));
             Assert.Equal(plugins.plugin_saopaulo_rtc.RetornoErrotpRetPisCofins(), resposta);
         }
 

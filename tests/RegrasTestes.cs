@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
@@ -16,6 +17,10 @@ namespace tests
             string[] campos = { "ValorPIS", "ValorCOFINS", "ValorCSLL" };
             Assert.Equal(new[] { "0", "0", "46.50" }, campos.Select(c => (string)retido.Element(c)));
             Assert.Equal(new[] { "6.50", "30.00", "10.00" }, campos.Select(c => (string)naoRetido.Element(c)));
+            // Cada RPS do lote segue o seu próprio tpRetPisCofins.
+            XElement[] misto = Exemplo.Pedido("enviarlote", e => new Regex("<tpRetPisCofins>1<").Replace(e, "<tpRetPisCofins>2<", 1, e.LastIndexOf("<tpRetPisCofins>"))).Root.Elements("RPS").ToArray();
+            Assert.Equal(new[] { "0", "0", "46.50" }, campos.Select(c => (string)misto[0].Element(c)));
+            Assert.Equal(new[] { "1.63", "7.50", "2.50" }, campos.Select(c => (string)misto[1].Element(c)));
         }
 
         [Fact]
