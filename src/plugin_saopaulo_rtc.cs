@@ -66,7 +66,7 @@ namespace plugins
             PedidoEnvioLoteRPS_v02.PedidoEnvioLoteRPSCabecalho cab = retorno.Cabecalho;
             PedidoEnvioLoteRPS_v02.tpCPFCNPJ cpfCnpj = new PedidoEnvioLoteRPS_v02.tpCPFCNPJ();
             cpfCnpj.Item = cpfCnpjOrig.Item;
-            cpfCnpj.ItemElementName = (PedidoEnvioLoteRPS_v02.ItemChoiceType)(cpfCnpjOrig.ItemElementName == ItemChoiceType.CPF ? 0 : 1);
+            cpfCnpj.ItemElementName = cpfCnpjOrig.ItemElementName == ItemChoiceType.CPF ? PedidoEnvioLoteRPS_v02.ItemChoiceType.CPF : PedidoEnvioLoteRPS_v02.ItemChoiceType.CNPJ;
             cab.CPFCNPJRemetente = cpfCnpj;
             // The header period runs from the first RPS's emission date to today's date. Later RPS
             // dates do not widen dtInicio.
@@ -131,7 +131,7 @@ namespace plugins
                 rps.AliquotaServicos = valoresServicao.Aliquota / 100;
                 rps.CPFCNPJTomador = new PedidoEnvioLoteRPS_v02.tpCPFCNPJNIF()
                 {
-                    ItemElementName = (PedidoEnvioLoteRPS_v02.ItemChoiceType1)(cpfCNPJTomadorOriginalType == ItemChoiceType.CPF ? 0 : 1),
+                    ItemElementName = cpfCNPJTomadorOriginalType == ItemChoiceType.CPF ? PedidoEnvioLoteRPS_v02.ItemChoiceType1.CPF : PedidoEnvioLoteRPS_v02.ItemChoiceType1.CNPJ,
                     Item = ps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item
                 };
                 rps.RazaoSocialTomador = tomadorServicoOrig.RazaoSocial;
@@ -398,7 +398,7 @@ namespace plugins
             PedidoEnvioRPS_v02.PedidoEnvioRPSCabecalho cab = retorno.Cabecalho;
             PedidoEnvioRPS_v02.tpCPFCNPJ cpfCnpj = new PedidoEnvioRPS_v02.tpCPFCNPJ();
             cpfCnpj.Item = cpfCnpjOrig.Item;
-            cpfCnpj.ItemElementName = (PedidoEnvioRPS_v02.ItemChoiceType)(cpfCnpjOrig.ItemElementName == ItemChoiceType.CPF ? 0 : 1);
+            cpfCnpj.ItemElementName = cpfCnpjOrig.ItemElementName == ItemChoiceType.CPF ? PedidoEnvioRPS_v02.ItemChoiceType.CPF : PedidoEnvioRPS_v02.ItemChoiceType.CNPJ;
             cab.CPFCNPJRemetente = cpfCnpj;
             retorno.Cabecalho.Versao = 2;
 
@@ -448,7 +448,7 @@ namespace plugins
             rps.ISSRetido = declaracaoOrig.Servico.IssRetido == 1;
             rps.CPFCNPJTomador = new PedidoEnvioRPS_v02.tpCPFCNPJNIF()
             {
-                ItemElementName = (PedidoEnvioRPS_v02.ItemChoiceType1)(cpfCNPJTomadorOriginalType == ItemChoiceType.CPF ? 0 : 1),
+                ItemElementName = cpfCNPJTomadorOriginalType == ItemChoiceType.CPF ? PedidoEnvioRPS_v02.ItemChoiceType1.CPF : PedidoEnvioRPS_v02.ItemChoiceType1.CNPJ,
                 Item = ps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item
             };
             rps.RazaoSocialTomador = tomadorServicoOrig.RazaoSocial;
@@ -680,7 +680,7 @@ namespace plugins
             PedidoConsultaLote_v02.PedidoConsultaLoteCabecalho cab = retorno.Cabecalho;
             PedidoConsultaLote_v02.tpCPFCNPJ cpfCnpj = new PedidoConsultaLote_v02.tpCPFCNPJ();
             cpfCnpj.Item = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
-            cpfCnpj.ItemElementName = (PedidoConsultaLote_v02.ItemChoiceType)(orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? 0 : 1);
+            cpfCnpj.ItemElementName = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? PedidoConsultaLote_v02.ItemChoiceType.CPF : PedidoConsultaLote_v02.ItemChoiceType.CNPJ;
             cab.CPFCNPJRemetente = cpfCnpj;
             return retorno;
         }
@@ -701,7 +701,7 @@ namespace plugins
                     CPFCNPJRemetente = new PedidoConsultaNFe_v02.tpCPFCNPJ()
                     {
                         Item = cpfCnpjPrestador,
-                        ItemElementName = (PedidoConsultaNFe_v02.ItemChoiceType)(orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? 0 : 1)
+                        ItemElementName = orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? PedidoConsultaNFe_v02.ItemChoiceType.CPF : PedidoConsultaNFe_v02.ItemChoiceType.CNPJ
                     },
                     Versao = 2
                 },
@@ -748,7 +748,7 @@ namespace plugins
                     CPFCNPJRemetente = new PedidoConsultaNFe_v02.tpCPFCNPJ()
                     {
                         Item = cpfCnpjPrestador,
-                        ItemElementName = (PedidoConsultaNFe_v02.ItemChoiceType)(orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? 0 : 1)
+                        ItemElementName = orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? PedidoConsultaNFe_v02.ItemChoiceType.CPF : PedidoConsultaNFe_v02.ItemChoiceType.CNPJ
                     },
                     Versao = 2
                 },
@@ -793,7 +793,7 @@ namespace plugins
                         CPFCNPJRemetente = new PedidoCancelamentoNFe_v02.tpCPFCNPJ()
                         {
                             Item = cpfCnpjPrestador,
-                            ItemElementName = (PedidoCancelamentoNFe_v02.ItemChoiceType)(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? 0 : 1)
+                            ItemElementName = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == ItemChoiceType.CPF ? PedidoCancelamentoNFe_v02.ItemChoiceType.CPF : PedidoCancelamentoNFe_v02.ItemChoiceType.CNPJ
                         },
                         transacao = true
                     },
