@@ -145,8 +145,8 @@ namespace plugins
 
                 // The state registration comes from ComplementoRps[i]. TryParse drops a
                 // non-numeric value silently instead of failing the batch.
-                String inscricaoMunicipalPreenchida = orig.ComplementoRps[i].InscricaoEstadualTomador;
-                if (!String.IsNullOrEmpty(inscricaoMunicipalPreenchida) && Int64.TryParse(inscricaoMunicipalPreenchida.Trim(), out iInscrEstadualTomador))
+                String inscricaoEstadualPreenchida = orig.ComplementoRps[i].InscricaoEstadualTomador;
+                if (!String.IsNullOrEmpty(inscricaoEstadualPreenchida) && Int64.TryParse(inscricaoEstadualPreenchida.Trim(), out iInscrEstadualTomador))
                 {
                     rps.InscricaoEstadualTomadorSpecified = true;
                     rps.InscricaoEstadualTomador = iInscrEstadualTomador;
