@@ -96,8 +96,7 @@ namespace plugins
                 rps.DataEmissao = ps.InfDeclaracaoPrestacaoServico.Rps.DataEmissao;
                 rps.StatusRPS = PedidoEnvioLoteRPS_v02.tpStatusNFe.N;
                 rps.TributacaoRPS = "T";
-                bool isreterpiscofens = false;
-                isreterpiscofens = DeveReterPisCofins(declaracaoOrig);
+                bool isreterpiscofens = DeveReterPisCofins(declaracaoOrig);
 
                 tcValoresDeclaracaoServico valoresServicao = ps.InfDeclaracaoPrestacaoServico.Servico.Valores;
                 rps.ValorDeducoes = valoresServicao.ValorDeducoes;
@@ -369,7 +368,7 @@ namespace plugins
                         rps.TributacaoRPS[0].ToString(),
                         declaracaoOrig.Servico.Valores.ValorServicos,
                         declaracaoOrig.Servico.Valores.ValorDeducoes,
-                        declaracaoOrig.Servico.ItemListaServico.ToString(),
+                        declaracaoOrig.Servico.ItemListaServico,
                         issRetido,
                         isCpfCnpjTom,
                         cpfCnpjTomador
@@ -418,8 +417,7 @@ namespace plugins
             rps.StatusRPS = PedidoEnvioRPS_v02.tpStatusNFe.N;
             rps.TributacaoRPS = "T";
 
-            bool isreterpiscofens = false;
-            isreterpiscofens = DeveReterPisCofins(RetornaPrestacaoServico(orig));
+            bool isreterpiscofens = DeveReterPisCofins(RetornaPrestacaoServico(orig));
             tcValoresDeclaracaoServico valoresServicao = ps.InfDeclaracaoPrestacaoServico.Servico.Valores;
             rps.ValorDeducoes = valoresServicao.ValorDeducoes;
             if (isreterpiscofens)
@@ -736,7 +734,7 @@ namespace plugins
             // The path is checked before opening, so a CPF/CNPJ value containing path segments
             // cannot reach a file outside lotes.
             VerificaCaminhoLotes(m_strArquivo);
-            using (var sr = new StreamReader(Path.Combine(m_strArquivo)))
+            using (var sr = new StreamReader(m_strArquivo))
             {
                 Log.WriteLine($"Lendo arquivo de NFSe para consulta por NFSE: {m_strArquivo}");
                 chaveNota = sr.ReadToEnd();
@@ -779,7 +777,7 @@ namespace plugins
                 numeroNota = FormataNumero(numeroNota);
                 string m_strArquivo = Path.Combine("lotes", cpfCnpjPrestador, $"NFSE-{numeroNota}.txt");
                 VerificaCaminhoLotes(m_strArquivo);
-                using (var sr = new StreamReader(Path.Combine(m_strArquivo)))
+                using (var sr = new StreamReader(m_strArquivo))
                 {
                     Log.WriteLine($"Lendo arquivo de NFSe para cancelamento: {m_strArquivo}");
                     chaveNota = sr.ReadToEnd();
@@ -896,7 +894,6 @@ namespace plugins
         private static tcInfDeclaracaoPrestacaoServico RetornaPrestacaoServico(BeltaroEnviarLoteRpsEnvio envio)
         {
             EnviarLoteRpsEnvio enviarLote = envio.EnviarLoteRpsEnvio;
-            tcInfRps inf = enviarLote.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
             tcInfDeclaracaoPrestacaoServico declaracaoPrestacao = enviarLote.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             return declaracaoPrestacao;
         }
@@ -906,7 +903,6 @@ namespace plugins
         /// </summary>
         private static tcInfDeclaracaoPrestacaoServico RetornaPrestacaoServico(EnviarLoteRpsEnvio envio)
         {
-            tcInfRps inf = envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
             tcInfDeclaracaoPrestacaoServico declaracaoPrestacao = envio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
             return declaracaoPrestacao;
         }
